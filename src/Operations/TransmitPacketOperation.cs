@@ -1,0 +1,63 @@
+using System;
+using System.Text.RegularExpressions;
+using Jalterex.FirmwareUpdater.Helpers;
+using Jalterex.FirmwareUpdater.IO;
+using Jalterex.FirmwareUpdater.Packets;
+
+namespace Jalterex.FirmwareUpdater.Operations
+{
+    public sealed class TransmitPacketOperation : Operation<Boolean>
+    {
+        /// <summary>
+        /// ACK followed by "C" means the device accepted the packet and asks for the next one.
+        /// </summary>
+        private static readonly Regex Regex1 = new Regex("\u0006C", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+        /// <summary>
+        /// A bare ACK with no request for more.
+        /// </summary>
+        private static readonly Regex Regex2 = new Regex("\x06", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+
+        private readonly PacketBuffer _packet;
+        private readonly Regex _regex;
+
+        public TransmitPacketOperation(PacketBuffer packet, PacketOperationResult type)
+        {
+            _packet = packet;
+            _regex = SelectResponseExpression(type);
+        }
+
+        public override Boolean TryExecute(IPortHandler handler)
+        {
+            using (var cts = TimeCancellation.FromMilliseconds(20000))
+            {
+                var buffer = _packet.Buffer;
+
+                var position = 0;
+
+                // Writes repeat until the whole frame is sent; writes that send nothing retry with
+                // no limit or delay.
+                while (position < buffer.Length)
+                {
+                    var length = handler.TryWrite(buffer, position, buffer.Length);
+                    if (length > 0)
+                    {
+                        position += length;
+                    }
+                }
+
+                // The 20 s timeout applies only to waiting for the reply, not to the writes.
+                return handler.TryRead(_regex, cts.Token) != null;
+            }
+        }
+
+        private static Regex SelectResponseExpression(PacketOperationResult type)
+        {
+            switch (type)
+            {
+                case PacketOperationResult.AckWithC: return Regex1;
+                case PacketOperationResult.Ack: return Regex2;
+                default: throw new NotSupportedException();
+            }
+        }
+    }
+}
