@@ -1,0 +1,9 @@
+namespace Jalterex.FirmwareUpdater.Operations
+{
+    /// <summary>
+    /// Common base of every operation, whatever its result type.
+    /// </summary>
+    public interface IOperation
+    {
+    }
+}
