@@ -1,0 +1,44 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Windows.Forms;
+
+namespace Jalterex.FirmwareUpdater.Tests
+{
+    /// <summary>
+    /// Writes firmware files in the frame format, and finds the controls of a form by name.
+    /// </summary>
+    internal static class Files
+    {
+        public static byte[] Frame(byte type, string text) => Frame(type, Encoding.ASCII.GetBytes(text));
+
+        public static byte[] Frame(byte type, byte[] payload) =>
+            new[] { type }.Concat(BitConverter.GetBytes(payload.Length)).Concat(payload).ToArray();
+
+        public static string Write(string name, params byte[][] frames)
+        {
+            var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            var path = Path.Combine(folder, name);
+            File.WriteAllBytes(path, frames.SelectMany(x => x).ToArray());
+            return path;
+        }
+
+        public static T Find<T>(Control root, string name) where T : Control => (T)root.Controls.Find(name, true).Single();
+
+        /// <summary>
+        /// Runs the message loop of this thread until the condition holds or five seconds pass.
+        /// </summary>
+        public static bool PumpUntil(Func<bool> condition)
+        {
+            var end = DateTime.UtcNow.AddSeconds(5);
+            while (!condition() && DateTime.UtcNow < end)
+            {
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(10);
+            }
+            return condition();
+        }
+    }
+}
