@@ -113,7 +113,7 @@ namespace Jalterex.FirmwareUpdater
             //
             // FileTransmissionForm
             //
-            ClientSize = new System.Drawing.Size(384, 264);
+            ClientSize = new System.Drawing.Size(384, 290);
             ControlBox = false;
             Controls.Add(deviceLabel);
             Controls.Add(stepsListBox);
