@@ -9,7 +9,7 @@ namespace Jalterex.FirmwareUpdater
     /// <summary>
     /// Shows the flashing steps and the data progress; it can be closed once flashing finished.
     /// </summary>
-    public sealed class FileTransmissionForm : Form
+    public class FileTransmissionForm : Form
     {
         private bool _succeeded;
 

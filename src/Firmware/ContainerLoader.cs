@@ -17,7 +17,7 @@ namespace Jalterex.Firmware
             return FromBytes(File.ReadAllBytes(path));
         }
 
-        private static FrameContainer FromBytes(Byte[] data)
+        public static FrameContainer FromBytes(Byte[] data)
         {
             var devices = new List<String>();
             var firmwares = new List<String>();
