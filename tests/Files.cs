@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
 
@@ -28,17 +29,28 @@ namespace Jalterex.FirmwareUpdater.Tests
         public static T Find<T>(Control root, string name) where T : Control => (T)root.Controls.Find(name, true).Single();
 
         /// <summary>
-        /// Runs the message loop of this thread until the condition holds or five seconds pass.
+        /// Runs the message loop of this thread until the condition holds or the seconds pass.
         /// </summary>
-        public static bool PumpUntil(Func<bool> condition)
+        public static bool PumpUntil(Func<bool> condition, int seconds = 5)
         {
-            var end = DateTime.UtcNow.AddSeconds(5);
+            var end = DateTime.UtcNow.AddSeconds(seconds);
             while (!condition() && DateTime.UtcNow < end)
             {
                 Application.DoEvents();
                 System.Threading.Thread.Sleep(10);
             }
             return condition();
+        }
+
+        /// <summary>
+        /// Drops every handler of the object's events, such as those a disposed MainForm left on
+        /// the shared GpsSerialPort.
+        /// </summary>
+        public static void ForgetHandlers(object target)
+        {
+            foreach (var field in target.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic))
+                if (typeof(Delegate).IsAssignableFrom(field.FieldType))
+                    field.SetValue(target, null);
         }
     }
 }

@@ -9,6 +9,7 @@ using Xunit;
 
 namespace Jalterex.FirmwareUpdater.Tests
 {
+    [Collection("FMUpdater")]
     public class FormTests
     {
         [Fact]
@@ -29,6 +30,27 @@ namespace Jalterex.FirmwareUpdater.Tests
             finally
             {
                 File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void FMUpdater_start_shows_the_file_path_and_its_lists()
+        {
+            var path = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "FMB_old.e.bin");
+            File.WriteAllBytes(path, Files.Frame(1, "356307042441013").Concat(Files.Frame(6, "image")).ToArray());
+            try
+            {
+                using (var form = new FMUpdater.MainForm())
+                {
+                    Assert.Equal(path, Files.Find<TextBox>(form, "filenameTextBox").Text);
+                    Assert.Equal(new[] { "356307042441013" }, Files.Find<ListBox>(form, "ImeiListBox").Items.Cast<string>());
+                    Assert.Equal(new[] { "All versions are updateable" }, Files.Find<ListBox>(form, "FWVListBox").Items.Cast<string>());
+                }
+            }
+            finally
+            {
+                File.Delete(path);
+                Files.ForgetHandlers(FirmwareUpdated.Protocol.GpsSerialPort.Instance);
             }
         }
 
