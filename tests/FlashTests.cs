@@ -2,8 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using Jalterex.Firmware;
+using Jalterex.FirmwareUpdater.Operations;
 using Jalterex.FirmwareUpdater.Operations.Flash;
+using Jalterex.FirmwareUpdater.Packets;
 using Xunit;
 
 namespace Jalterex.FirmwareUpdater.Tests
@@ -92,6 +95,26 @@ namespace Jalterex.FirmwareUpdater.Tests
             Assert.True(finished);
             Assert.Equal(blocks, port.Blocks.Count);
             Assert.Equal(state, Assert.IsType<FlashOperationFailedEventArgs>(notifications.Last()).State);
+        }
+
+        [Fact]
+        public void A_packet_goes_out_whole_through_short_writes_and_fails_when_the_port_takes_nothing()
+        {
+            var packet = PacketBuffer.Create(1, new byte[128]);
+            var received = new List<byte>();
+            var port = new ScriptedPort(DeviceType.FMB, x => "", block =>
+            {
+                received.AddRange(block);
+                return received.Count == packet.Buffer.Length ? "\u0006" : "";
+            }) { MostPerWrite = 50 };
+
+            Assert.True(port.TryExecute(new TransmitPacketOperation(packet, PacketOperationResult.Ack)));
+            Assert.Equal(packet.Buffer, received);
+
+            port.MostPerWrite = 0;
+            var sending = Task.Run(() => port.TryExecute(new TransmitPacketOperation(packet, PacketOperationResult.Ack)));
+            Assert.True(sending.Wait(TimeSpan.FromSeconds(40)));
+            Assert.False(sending.Result);
         }
     }
 }

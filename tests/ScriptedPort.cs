@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -47,13 +48,20 @@ namespace Jalterex.FirmwareUpdater.Tests
             return true;
         }
 
+        /// <summary>
+        /// How many bytes a write takes at the most; as with a serial port, the bytes asked for
+        /// must lie inside the buffer.
+        /// </summary>
+        public int MostPerWrite { get; set; } = int.MaxValue;
+
         public int TryWrite(byte[] buffer, int offset, int count)
         {
-            var block = new byte[count];
-            Array.Copy(buffer, offset, block, 0, count);
+            var block = new ArraySegment<byte>(buffer, offset, count).Take(MostPerWrite).ToArray();
+            if (block.Length == 0)
+                return 0;
             Blocks.Add(block);
             _pending.Append(_answerBlock(block));
-            return count;
+            return block.Length;
         }
 
         public bool TryWrite(string text, CancellationToken cancellationToken) => TryWrite(text);

@@ -1,5 +1,6 @@
 using System;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Jalterex.FirmwareUpdater.Helpers;
 using Jalterex.FirmwareUpdater.IO;
 using Jalterex.FirmwareUpdater.Packets;
@@ -34,19 +35,23 @@ namespace Jalterex.FirmwareUpdater.Operations
 
                 var position = 0;
 
-                // Writes repeat until the whole frame is sent; writes that send nothing retry with
-                // no limit or delay.
-                while (position < buffer.Length)
+                // Writes repeat until the whole frame is sent; writes that send nothing retry after
+                // 1 ms, until the 20 s timeout.
+                while (position < buffer.Length && !cts.Token.IsCancellationRequested)
                 {
-                    var length = handler.TryWrite(buffer, position, buffer.Length);
+                    var length = handler.TryWrite(buffer, position, buffer.Length - position);
                     if (length > 0)
                     {
                         position += length;
                     }
+                    else
+                    {
+                        Thread.Sleep(1);
+                    }
                 }
 
-                // The 20 s timeout applies only to waiting for the reply, not to the writes.
-                return handler.TryRead(_regex, cts.Token) != null;
+                // The 20 s timeout covers the writes and the wait for the reply together.
+                return position == buffer.Length && handler.TryRead(_regex, cts.Token) != null;
             }
         }
 
