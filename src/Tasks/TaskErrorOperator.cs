@@ -39,9 +39,7 @@ namespace Jalterex.FirmwareUpdater.Tasks
                 {
                     if (x.GetException() != null)
                     {
-                        // This overload passes the AggregateException itself rather than the
-                        // unwrapped exception the other overloads pass.
-                        callback(x.Exception);
+                        callback(x.GetException());
                     }
                     return x;
                 }

@@ -38,13 +38,15 @@ namespace Jalterex.FirmwareUpdater.Tasks
         /// <param name="callback">Callback function.</param>
         public static Task Finally(this Task task, Func<Task> callback)
         {
-            // The callback's task replaces the original entirely. The original outcome, including
-            // a fault, is dropped.
+            // The original outcome is kept only when the cleanup task succeeds; otherwise the
+            // cleanup task's fault or cancellation replaces it.
             return task.ContinueWith(x =>
             {
                 try
                 {
-                    return callback();
+                    return callback()
+                        .ContinueWith(c => c.Status == TaskStatus.RanToCompletion ? x : TaskEx.FromException(c.Exception))
+                        .Unwrap();
                 }
                 catch (Exception e)
                 {
