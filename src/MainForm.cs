@@ -267,7 +267,8 @@ namespace Jalterex.FirmwareUpdater
 
         private void OnFlashingFailed(Exception exception)
         {
-            // Exception types other than these two, and error codes not listed, show no message.
+            // Exception types other than these two show their own message; error codes not
+            // listed show none.
             switch (exception)
             {
                 case ValidateVersionException ex:
@@ -314,6 +315,10 @@ namespace Jalterex.FirmwareUpdater
                     DisplayErrorOperator.DisplayError(this,
                                                       "The device is not connected. Reconnect the device and try again.");
 
+                    break;
+
+                default:
+                    DisplayErrorOperator.DisplayError(this, exception.Message);
                     break;
             }
         }

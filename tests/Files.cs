@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -40,6 +41,25 @@ namespace Jalterex.FirmwareUpdater.Tests
                 System.Threading.Thread.Sleep(10);
             }
             return condition();
+        }
+
+        /// <summary>
+        /// Closes, from a timer of this thread's message loop, each window that opens beside the
+        /// form, such as a modal message box, and lists it.
+        /// </summary>
+        public static Timer CloseOtherWindows(Form form, List<Form> closed)
+        {
+            var timer = new Timer { Interval = 50 };
+            timer.Tick += (s, e) =>
+            {
+                foreach (var other in Application.OpenForms.Cast<Form>().Where(x => x != form).ToList())
+                {
+                    closed.Add(other);
+                    other.Close();
+                }
+            };
+            timer.Start();
+            return timer;
         }
 
         /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -25,6 +26,33 @@ namespace Jalterex.FirmwareUpdater.Tests
                     Assert.Equal(new[] { "All devices are updatable" }, Files.Find<ListBox>(form, "ImeiListBox").Items.Cast<string>());
                     Assert.Equal(new[] { "03.27.07" }, Files.Find<ListBox>(form, "FWVListBox").Items.Cast<string>());
                     Assert.Equal(PortHandlerFactory.Default.PortNames(), Files.Find<ComboBox>(form, "portComboBox").Items.Cast<string>());
+                }
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void Update_that_cannot_read_the_device_says_why()
+        {
+            var path = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "FMB_update.e.bin");
+            File.WriteAllBytes(path, Files.Frame(6, "image"));
+            try
+            {
+                using (var form = new MainForm())
+                {
+                    form.Show();
+                    var update = Files.Find<Button>(form, "UpdateButton");
+                    var shown = new List<Form>();
+                    using (Files.CloseOtherWindows(form, shown))
+                    {
+                        update.PerformClick();
+
+                        Assert.True(Files.PumpUntil(() => update.Enabled));
+                        Assert.True(Files.PumpUntil(() => shown.Count > 0, 1));
+                    }
                 }
             }
             finally
