@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using FirmwareUpdated.Protocol;
 using OldFirmware = Jalterex.DecryptFirmware.Firmware;
@@ -80,6 +81,51 @@ namespace Jalterex.FirmwareUpdater.Tests
 
                 Assert.Equal(data, File.ReadAllBytes(Path.Combine(device.Folder, "FMB920_03.28.01.e.CFW")));
                 Assert.True(Files.PumpUntil(() => readings > 0 && !_port.IsBusy));
+            }
+        }
+
+        [Fact]
+        public void Update_is_refused_for_a_version_that_only_begins_an_allowed_one()
+        {
+            var path = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "FMB920_prefix.e.bin");
+            File.WriteAllBytes(path, Files.Frame(2, "03.27.07").Concat(Files.Frame(6, "image")).ToArray());
+            using (var device = new StandIn(95, "fmb", "03.27"))
+            using (var form = new FMUpdater.MainForm())
+            {
+                File.Delete(path);
+                form.Show();
+                _port.PortName = device.PortName;
+                Files.Find<Button>(form, "connectButton").PerformClick();
+                var shown = new List<Form>();
+
+                using (Files.CloseOtherWindows(form, shown))
+                {
+                    Files.Find<Button>(form, "UpdateButton").PerformClick();
+                    Assert.True(Files.PumpUntil(() => shown.Count > 0));
+                }
+
+                Assert.DoesNotContain(shown, x => x is FMUpdater.FileTransmissionForm);
+            }
+        }
+
+        [Fact]
+        public void Opening_the_port_list_without_a_choice_keeps_the_chosen_port()
+        {
+            using (new StandIn(96, "fm", "03.18.03"))
+            using (var device = new StandIn(97, "fm", "03.18.03"))
+            using (var control = new FMUpdater.PortConnectUserControl())
+            {
+                var chosen = new List<string>();
+                control.ComPortSelected += (s, e) => chosen.Add(e.PortName);
+                var list = Files.Find<ComboBox>(control, "portComboBox");
+                var raise = typeof(ComboBox).GetMethods(BindingFlags.Instance | BindingFlags.NonPublic);
+
+                list.SelectedItem = device.PortName;
+                raise.Single(x => x.Name == "OnSelectionChangeCommitted").Invoke(list, new object[] { EventArgs.Empty });
+                raise.Single(x => x.Name == "OnDropDown").Invoke(list, new object[] { EventArgs.Empty });
+
+                Assert.Equal(new[] { device.PortName }, chosen);
+                Assert.Equal(device.PortName, list.Text);
             }
         }
 

@@ -226,6 +226,8 @@ namespace FMUpdater
 			catch (Exception e)
 			{
 				MessageBox.Show(e.ToString());
+				// As with no file, the form is never shown without a loaded firmware file.
+				Environment.Exit(0);
 			}
 		}
 
@@ -277,26 +279,26 @@ namespace FMUpdater
 		}
 
 		/// <summary>
-		/// ListBox.FindString is a case-insensitive prefix match returning -1 on no match. A
-		/// received IMEI therefore passes if any entry starts with it.
+		/// ListBox.FindStringExact is a case-insensitive whole-entry match returning -1 on no
+		/// match. A received IMEI therefore passes only if an entry equals it.
 		/// </summary>
 		private bool CheckImei()
 		{
 			if (ImeiListBox.FindString("All devices are updateable") != -1)
 				return true;
-			if (ImeiListBox.FindString(ImeiTextBox.Text) != -1)
+			if (ImeiListBox.FindStringExact(ImeiTextBox.Text) != -1)
 				return true;
 			return false;
 		}
 
 		/// <summary>
-		/// Same prefix match as CheckImei, applied to the firmware version text.
+		/// Same whole-entry match as CheckImei, applied to the firmware version text.
 		/// </summary>
 		private bool CheckFwVersion()
 		{
 			if (FWVListBox.FindString("All versions are updateable") != -1)
 				return true;
-			if (FWVListBox.FindString(FWTextBox.Text) != -1)
+			if (FWVListBox.FindStringExact(FWTextBox.Text) != -1)
 				return true;
 			return false;
 		}

@@ -33,7 +33,11 @@ namespace FMUpdater
 
         private void portComboBox_DropDown(object sender, EventArgs e)
         {
+            // As on KeyDown, the chosen port is put back after the rescan, so closing the list
+            // without a choice keeps the port that the serial port uses.
+            var selectedItem = portComboBox.SelectedItem;
             RescanComPorts();
+            portComboBox.SelectedItem = selectedItem;
         }
 
         private void portComboBox_SelectionChangeCommitted(object sender, EventArgs e)
