@@ -30,6 +30,8 @@ namespace Jalterex.FirmwareUpdater.Operations
 
             Semaphore semaphore = null;
 
+            Semaphore created = null;
+
             var port = handler.Name;
 
             var removed = false;
@@ -41,7 +43,7 @@ namespace Jalterex.FirmwareUpdater.Operations
                 // EventType 2 is device arrival and 3 is removal, so the watcher fires only on
                 // plug and unplug.
                 eventWatcher = new ManagementEventWatcher(new WqlEventQuery("SELECT * FROM Win32_DeviceChangeEvent WHERE EventType = 2 OR EventType = 3"));
-                semaphore = new Semaphore(0, 1);
+                created = semaphore = new Semaphore(0, 1);
 
                 Logger.Info("Start");
 
@@ -109,15 +111,16 @@ namespace Jalterex.FirmwareUpdater.Operations
             }
             finally
             {
-                // Exchanging the fields to null keeps each object from being disposed twice,
-                // including a semaphore already taken by the handler.
+                // Exchanging the fields to null keeps each object from being disposed twice. The
+                // semaphore is disposed through created, since the handler sets semaphore to null
+                // when it releases it.
                 var obj = Interlocked.Exchange(ref eventWatcher, null);
                 if (obj != null)
                 {
                     obj.Dispose();
                 }
 
-                var sem = Interlocked.Exchange(ref semaphore, null);
+                var sem = Interlocked.Exchange(ref created, null);
                 if (sem != null)
                 {
                     sem.Dispose();

@@ -12,10 +12,10 @@ namespace Jalterex.FirmwareUpdater.Operators
         {
             var handler = factory.Create(device.Type, port);
 
-            // A port that cannot be opened fails the task at once and the handler is not disposed
-            // here.
+            // A port that cannot be opened fails the task at once, and its handler is disposed.
             if (!handler.TryOpen())
             {
+                handler.Dispose();
                 return TaskEx.FromException<Device>(new Exception("Unable to get device info"));
             }
 
