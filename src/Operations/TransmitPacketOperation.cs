@@ -12,11 +12,11 @@ namespace Jalterex.FirmwareUpdater.Operations
         /// <summary>
         /// ACK followed by "C" means the device accepted the packet and asks for the next one.
         /// </summary>
-        private static readonly Regex Regex1 = new Regex("\u0006C", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+        private static readonly Regex AckWithCRegex = new Regex("\u0006C", RegexOptions.Compiled | RegexOptions.CultureInvariant);
         /// <summary>
         /// A bare ACK with no request for more.
         /// </summary>
-        private static readonly Regex Regex2 = new Regex("\x06", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+        private static readonly Regex AckRegex = new Regex("\x06", RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
         private readonly PacketBuffer _packet;
         private readonly Regex _regex;
@@ -59,8 +59,8 @@ namespace Jalterex.FirmwareUpdater.Operations
         {
             switch (type)
             {
-                case PacketOperationResult.AckWithC: return Regex1;
-                case PacketOperationResult.Ack: return Regex2;
+                case PacketOperationResult.AckWithC: return AckWithCRegex;
+                case PacketOperationResult.Ack: return AckRegex;
                 default: throw new NotSupportedException();
             }
         }
