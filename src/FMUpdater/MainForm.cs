@@ -34,7 +34,7 @@ namespace FMUpdater
 			_port.DisconnectPressed += _port_disconnectPressed;
 			_port.ImeiReceived += _port_ImeiReceived;
 			_port.CodeVersionReceived += _port_CodeVersionReceived;
-			profileInfoPanelUserControl1.ComPortSelected += profileInfoPanelUserControl_COMPortSelected;
+			portConnectUserControl1.ComPortSelected += portConnectUserControl_ComPortSelected;
 			_port.Error += _port_Error;
 			_port.Timeout += _port_Timeout;
 			if (_log.IsDebugEnabled)
@@ -110,7 +110,7 @@ namespace FMUpdater
 			_sendData = getDecodedData(rawData);
 		}
 
-		private void profileInfoPanelUserControl_COMPortSelected(object sender, PortConnectUserControl.ComPortSelectedEventArgs e)
+		private void portConnectUserControl_ComPortSelected(object sender, PortConnectUserControl.ComPortSelectedEventArgs e)
 		{
 			_port.PortName = e.PortName;
 		}
@@ -161,7 +161,7 @@ namespace FMUpdater
 				{
 					if (_port.Close())
 					{
-						profileInfoPanelUserControl1.UpdateGuiOnClose();
+						portConnectUserControl1.UpdateGuiOnClose();
 					}
 					MessageBox.Show(this, e.Error.Message, Resources.Error, MessageBoxButtons.OK, MessageBoxIcon.Hand);
 				};
@@ -182,7 +182,7 @@ namespace FMUpdater
 		{
 			if (_port.IsOpen)
 				_port.Close();
-			statusBarLable.Text = "";
+			statusBarLabel.Text = "";
 			MethodInvoker m = delegate
 			{
 				FWTextBox.Text = "";
@@ -239,7 +239,7 @@ namespace FMUpdater
 
 		private void UpdateButton_Click(object sender, EventArgs e)
 		{
-			statusBarLable.Text = "";
+			statusBarLabel.Text = "";
 			// The IMEI check also passes when nothing was received, as long as the "all devices"
 			// entry is selected. The firmware version must always have been received.
 			var imeiExist = ImeiTextBox.Text != "";
@@ -262,16 +262,16 @@ namespace FMUpdater
 					MessageBox.Show(this, string.Format("Device imei or firmware version \n are not found in the lists!"), "Update canceled!", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 			}
 			else
-				statusBarLable.Text = "Imei or FW version is not received. Try reconnect.";
+				statusBarLabel.Text = "Imei or FW version is not received. Try reconnect.";
 		}
 
 		private void SendUpdate()
 		{
-			var shortFileNamestart = _filename.LastIndexOf("\\") + 1;
+			var shortFileNameStart = _filename.LastIndexOf("\\") + 1;
 			// The name sent is the file name without folder and last extension, plus ".CFW". For
 			// example, "C:\fw\X.e.bin" gives "X.e.CFW". Running this again on the result gives the
 			// same name.
-			_filename = _filename.Substring(shortFileNamestart, _filename.LastIndexOf(".") - shortFileNamestart) + ".CFW";
+			_filename = _filename.Substring(shortFileNameStart, _filename.LastIndexOf(".") - shortFileNameStart) + ".CFW";
 			using (var fileTransmissionForm = new FileTransmissionForm(_sendData, _filename))
 			{
 				fileTransmissionForm.ShowDialog(this);
@@ -324,12 +324,12 @@ namespace FMUpdater
 			this.ImeiLabel = new System.Windows.Forms.Label();
 			this.FWTextBox = new System.Windows.Forms.TextBox();
 			this.ImeiTextBox = new System.Windows.Forms.TextBox();
-			this.profileInfoPanelUserControl1 = new FMUpdater.PortConnectUserControl();
+			this.portConnectUserControl1 = new FMUpdater.PortConnectUserControl();
 			this.UpdateButton = new System.Windows.Forms.Button();
 			this.CloseButton = new System.Windows.Forms.Button();
 			this.statusStrip1 = new System.Windows.Forms.StatusStrip();
 			this.toolStripStatusLabel1 = new System.Windows.Forms.ToolStripStatusLabel();
-			this.statusBarLable = new System.Windows.Forms.ToolStripStatusLabel();
+			this.statusBarLabel = new System.Windows.Forms.ToolStripStatusLabel();
 			this.filenameLabel = new System.Windows.Forms.Label();
 			this.filenameTextBox = new System.Windows.Forms.TextBox();
 			this.groupBox1.SuspendLayout();
@@ -384,7 +384,7 @@ namespace FMUpdater
 			this.groupBox3.Controls.Add(this.ImeiLabel);
 			this.groupBox3.Controls.Add(this.FWTextBox);
 			this.groupBox3.Controls.Add(this.ImeiTextBox);
-			this.groupBox3.Controls.Add(this.profileInfoPanelUserControl1);
+			this.groupBox3.Controls.Add(this.portConnectUserControl1);
 			this.groupBox3.Location = new System.Drawing.Point(15, 324);
 			this.groupBox3.Name = "groupBox3";
 			this.groupBox3.Size = new System.Drawing.Size(320, 106);
@@ -426,12 +426,12 @@ namespace FMUpdater
 			this.ImeiTextBox.Size = new System.Drawing.Size(217, 20);
 			this.ImeiTextBox.TabIndex = 1;
 			// 
-			// profileInfoPanelUserControl1
+			// portConnectUserControl1
 			// 
-			this.profileInfoPanelUserControl1.Location = new System.Drawing.Point(38, 71);
-			this.profileInfoPanelUserControl1.Name = "profileInfoPanelUserControl1";
-			this.profileInfoPanelUserControl1.Size = new System.Drawing.Size(276, 28);
-			this.profileInfoPanelUserControl1.TabIndex = 0;
+			this.portConnectUserControl1.Location = new System.Drawing.Point(38, 71);
+			this.portConnectUserControl1.Name = "portConnectUserControl1";
+			this.portConnectUserControl1.Size = new System.Drawing.Size(276, 28);
+			this.portConnectUserControl1.TabIndex = 0;
 			// 
 			// UpdateButton
 			// 
@@ -457,7 +457,7 @@ namespace FMUpdater
 			// 
 			this.statusStrip1.Items.AddRange(new System.Windows.Forms.ToolStripItem[] {
             this.toolStripStatusLabel1,
-            this.statusBarLable});
+            this.statusBarLabel});
 			this.statusStrip1.Location = new System.Drawing.Point(0, 440);
 			this.statusStrip1.Name = "statusStrip1";
 			this.statusStrip1.Size = new System.Drawing.Size(484, 22);
@@ -471,10 +471,10 @@ namespace FMUpdater
 			this.toolStripStatusLabel1.Size = new System.Drawing.Size(165, 17);
 			this.toolStripStatusLabel1.Text = "Firmware updater application:";
 			// 
-			// statusBarLable
+			// statusBarLabel
 			// 
-			this.statusBarLable.Name = "statusBarLable";
-			this.statusBarLable.Size = new System.Drawing.Size(0, 17);
+			this.statusBarLabel.Name = "statusBarLabel";
+			this.statusBarLabel.Size = new System.Drawing.Size(0, 17);
 			// 
 			// filenameLabel
 			// 
@@ -529,7 +529,7 @@ namespace FMUpdater
 		private System.Windows.Forms.GroupBox groupBox2;
 		private System.Windows.Forms.ListBox FWVListBox;
 		private System.Windows.Forms.GroupBox groupBox3;
-		private PortConnectUserControl profileInfoPanelUserControl1;
+		private PortConnectUserControl portConnectUserControl1;
 		private Label FWVlabel;
 		private Label ImeiLabel;
 		private TextBox FWTextBox;
@@ -538,7 +538,7 @@ namespace FMUpdater
 		private Button CloseButton;
 		private StatusStrip statusStrip1;
 		private ToolStripStatusLabel toolStripStatusLabel1;
-		private ToolStripStatusLabel statusBarLable;
+		private ToolStripStatusLabel statusBarLabel;
 		private Label filenameLabel;
 		private TextBox filenameTextBox;
 		private string _filename = "";
