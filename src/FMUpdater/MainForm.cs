@@ -201,20 +201,17 @@ namespace FMUpdater
 
 		private byte[] getDecodedData(byte[] rawData)
 		{
-			var res = Firmware.GetFirmwareData(rawData);
-			return res;
+			return Firmware.GetFirmwareData(rawData);
 		}
 
 		private string[] getValidFwareList(byte[] rawData)
 		{
-			var res = Firmware.GetValidFirmwareList(rawData);
-			return res;
+			return Firmware.GetValidFirmwareList(rawData);
 		}
 
 		private string[] getValidImeiList(byte[] rawData)
 		{
-			var res = Firmware.GetValidImeiList(rawData);
-			return res;
+			return Firmware.GetValidImeiList(rawData);
 		}
 
 		private void decodeFile(string filename, MemoryStream ms)

@@ -289,11 +289,10 @@ namespace Jalterex.FirmwareUpdater.IO
                 return 0;
             }
 
-            var actualOffset = offset;
             var actualReadCount = Math.Min(count, actualCount);
-            var result = _port.Read(buffer, actualOffset, actualReadCount);
+            var result = _port.Read(buffer, offset, actualReadCount);
 
-            _logger.Debug("Write: {0}", BitConverter.ToString(buffer, actualOffset, result));
+            _logger.Debug("Write: {0}", BitConverter.ToString(buffer, offset, result));
 
             return result;
         }

@@ -175,11 +175,8 @@ namespace Jalterex.FirmwareUpdater.Packets
                 // belongs to the header.
                 var packetNumber = (Byte)(i + 1);
                 var offset = i * DATA_BLOCK_LENGTH_1024;
-                var length = DATA_BLOCK_LENGTH_1024;
 
-                var buf = Create(packetNumber, new ArraySegment<Byte>(buffer, offset, length));
-
-                packets.Add(buf);
+                packets.Add(Create(packetNumber, new ArraySegment<Byte>(buffer, offset, DATA_BLOCK_LENGTH_1024)));
             }
 
             // An all-zero 128-byte packet numbered 0 closes the sequence.
