@@ -167,7 +167,7 @@ namespace Jalterex.FirmwareUpdater.Packets
 
             // Padding the last block with 0x1A keeps every data packet exactly 1024 bytes.
             for (var i = count; i < total; i++)
-                buffer[i] = 0x1A;
+                buffer[i] = (Byte)SpecialSymbols.SUB;
 
             for (var i = 0; i < blocks; i++)
             {
@@ -180,7 +180,7 @@ namespace Jalterex.FirmwareUpdater.Packets
             }
 
             // An all-zero 128-byte packet numbered 0 closes the sequence.
-            packets.Add(Create(00, new ArraySegment<Byte>(new Byte[DATA_BLOCK_LENGTH_128])));
+            packets.Add(Create(0, new ArraySegment<Byte>(new Byte[DATA_BLOCK_LENGTH_128])));
 
             return packets;
         }
