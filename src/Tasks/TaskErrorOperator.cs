@@ -37,9 +37,10 @@ namespace Jalterex.FirmwareUpdater.Tasks
             {
                 try
                 {
-                    if (x.GetException() != null)
+                    var exception = x.GetException();
+                    if (exception != null)
                     {
-                        callback(x.GetException());
+                        callback(exception);
                     }
                     return x;
                 }
